@@ -93,11 +93,20 @@ public sealed class CoreWebView2
         }
     }
 
-    internal void Close()
+    /// <summary>
+    /// Disposes the browser context once the requests already on their way have been answered, as
+    /// they would be by a browser that outlives its control; the process waits for it at its exit.
+    /// </summary>
+    internal void Close() => Environment.Closing.Add(Task.Run(async () =>
     {
+        for (var wait = 0; !methods.IsEmpty && wait < 50; wait++)
+        {
+            await Task.Delay(100).ConfigureAwait(false);
+        }
+
         Environment.Pages.TryRemove(session, out _);
-        _ = Environment.Send("Target.disposeBrowserContext", new JsonObject { ["browserContextId"] = browserContext });
-    }
+        await Environment.Send("Target.disposeBrowserContext", new JsonObject { ["browserContextId"] = browserContext }).ConfigureAwait(false);
+    }));
 
     private Task<JsonObject> Send(string method, JsonObject? parameters = null) => Environment.Send(method, parameters, session);
 
@@ -114,6 +123,9 @@ public sealed class CoreWebView2
                 break;
             case "Network.requestWillBeSent":
                 methods[parameters["requestId"]!.ToString()] = parameters["request"]!["method"]!.ToString();
+                break;
+            case "Network.loadingFailed":
+                methods.TryRemove(parameters["requestId"]!.ToString(), out _);
                 break;
             case "Network.responseReceived":
                 methods.TryRemove(parameters["requestId"]!.ToString(), out var requestMethod);

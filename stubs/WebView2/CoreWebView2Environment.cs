@@ -19,6 +19,9 @@ public sealed class CoreWebView2Environment
     /// <summary>The attached pages by DevTools session id, which receive that session's events.</summary>
     internal ConcurrentDictionary<string, CoreWebView2> Pages { get; } = new();
 
+    /// <summary>The pages being closed, which the process waits for before it ends Chromium.</summary>
+    internal ConcurrentBag<Task> Closing { get; } = new();
+
     /// <summary>
     /// Starts one Chromium on <paramref name="userDataFolder"/>, reads the DevTools port that it
     /// writes there and connects. Chromium is ended when this process exits.
@@ -43,8 +46,10 @@ public sealed class CoreWebView2Environment
         };
         var chromium = Process.Start(start)!;
         chromium.BeginErrorReadLine();
+        var environment = new CoreWebView2Environment();
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
+            Task.WaitAll(environment.Closing.ToArray(), TimeSpan.FromSeconds(10));
             if (!chromium.HasExited)
             {
                 chromium.Kill();
@@ -63,7 +68,6 @@ public sealed class CoreWebView2Environment
         }
 
         var port = File.ReadAllLines(portFile);
-        var environment = new CoreWebView2Environment();
         await environment.socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port[0]}{port[1]}"), CancellationToken.None).ConfigureAwait(false);
         _ = Task.Run(environment.Receive);
         return environment;
@@ -80,7 +84,12 @@ public sealed class CoreWebView2Environment
         var id = Interlocked.Increment(ref lastId);
         var reply = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
         pending[id] = reply;
-        var message = new JsonObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JsonObject(), ["sessionId"] = session };
+        var message = new JsonObject { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new JsonObject() };
+        if (session is not null)
+        {
+            message["sessionId"] = session;
+        }
+
         var bytes = Encoding.UTF8.GetBytes(message.ToJsonString());
         await sending.WaitAsync().ConfigureAwait(false);
         try
