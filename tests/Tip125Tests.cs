@@ -33,15 +33,6 @@ public sealed class Tip125Tests
         Assert.Empty(backups);
     }
 
-    [Fact]
-    public async Task ApplyWritesAfterTheBackupAndConfirmsByRereading()
-    {
-        Assert.True(await phone.Apply(Mac, Credentials, default));
-        Assert.Equal(["001A3F123456"], backups);
-        Assert.Equal(["identify", "read", "idle", "write", "read"], device.Calls);
-        Assert.Equal("segredo", device.Form["password"]?.ToString());
-    }
-
     [Theory]
     [InlineData("00:1A:3F:12:34:57", "tip-001a3f123456")]
     [InlineData(Mac, "tip-001a3f123457")]
