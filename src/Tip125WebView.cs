@@ -122,6 +122,14 @@ internal sealed partial class Tip125WebView : ITip125Device, IDisposable
             throw new InvalidOperationException(
                 "Instale o Microsoft Edge WebView2 Runtime para acessar o formulário do telefone.");
         }
+        catch
+        {
+            // A start that is cancelled or fails releases its host and control, so a later call
+            // starts afresh instead of leaving them shown or reusing a core without the handlers below.
+            host?.Dispose();
+            view = null;
+            throw;
+        }
 
         var core = view.CoreWebView2;
 

@@ -91,6 +91,18 @@ public sealed class PhoneTests(PhoneFixture phone) : IClassFixture<PhoneFixture>
     {
         phone.State(_ => { });
         Assert.Equal(new Identity("001A3F123456", "TIP 125i"), await phone.Run(tip => tip.Identify(default)));
+
+        // A start of the browser that is cancelled, and retried once the cancelled start has gone on to
+        // finish, reaches the phone again.
+        Assert.Equal(new Identity("001A3F123456", "TIP 125i"), await phone.Run(async tip =>
+        {
+            using var cancel = new CancellationTokenSource();
+            var cancelled = tip.Identify(cancel.Token);
+            cancel.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+            await Task.Delay(1000);
+            return await tip.Identify(default);
+        }));
     }
 
     [Fact]

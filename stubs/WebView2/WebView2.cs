@@ -12,6 +12,11 @@ public class WebView2 : Control
     public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment, CoreWebView2ControllerOptions? controllerOptions = null)
     {
         CoreWebView2 ??= await Core.CoreWebView2.Create(environment, SynchronizationContext.Current);
+        // A control disposed while its page was being made closes the page as soon as it exists.
+        if (IsDisposed)
+        {
+            CoreWebView2.Close();
+        }
     }
 
     /// <summary>Disposing the control disposes its browser context.</summary>
