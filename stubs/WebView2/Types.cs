@@ -50,7 +50,6 @@ public enum CoreWebView2ServerCertificateErrorAction
 public enum CoreWebView2PermissionState
 {
     Default,
-    Allow,
     Deny,
 }
 
