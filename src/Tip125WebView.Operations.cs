@@ -101,7 +101,7 @@ internal sealed partial class Tip125WebView
         // Continuations run asynchronously so the awaiting code does not run inside the WebView2
         // event.
         var response = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
-        void countResponse(object? sender, CoreWebView2WebResourceResponseReceivedEventArgs args)
+        void recordResponse(object? sender, CoreWebView2WebResourceResponseReceivedEventArgs args)
         {
             try
             {
@@ -120,7 +120,7 @@ internal sealed partial class Tip125WebView
         }
 
         // Attached before Salvar is clicked, so a fast response is not missed.
-        core.WebResourceResponseReceived += countResponse;
+        core.WebResourceResponseReceived += recordResponse;
         try
         {
             if (await Script("(() => {\n"
@@ -144,7 +144,7 @@ internal sealed partial class Tip125WebView
         }
         finally
         {
-            core.WebResourceResponseReceived -= countResponse;
+            core.WebResourceResponseReceived -= recordResponse;
         }
     }
 
