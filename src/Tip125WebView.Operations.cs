@@ -28,10 +28,10 @@ internal sealed partial class Tip125WebView
         // read() returns null until every control exists and both selects have a choice, so
         // WaitFor keeps polling until then.
         var value = (await WaitFor(FormScript("return read();"), "O firmware não exibiu todos os controles de autoprovisionamento.", ct)).AsObject();
-        var lockedPassword = value["password"]?.GetValue<string>() ?? string.Empty;
+        var shownPassword = value["password"]?.GetValue<string>() ?? string.Empty;
         // Four or more characters that are all '*' or '•' are a mask, not the stored password. For
         // example, "****" is rejected and "***" passes.
-        if (lockedPassword.Length >= 4 && lockedPassword.All(character => character is '*' or '•'))
+        if (shownPassword.Length >= 4 && shownPassword.All(character => character is '*' or '•'))
         {
             throw new InvalidOperationException("O firmware ocultou a senha de provisionamento atual. A configuração anterior não pôde ser conferida.");
         }
